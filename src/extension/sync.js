@@ -1,0 +1,1 @@
+// Placeholder: the extension's own code is not part of this repository.
