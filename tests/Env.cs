@@ -25,7 +25,7 @@ static class Env {
     // No helper running, no Run key value and no Root.
     public static void Fresh() {
         EndHelper(0);
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey)) key.DeleteValue("MessengerPlusUpdater", false);
+        Installer.SetAutomatic(false);
         if (Directory.Exists(Installer.Root)) Directory.Delete(Installer.Root, true);
     }
 
